@@ -401,6 +401,7 @@ public class SPBoxing : Script
             }
         };
         NativeListItem<string> rightFighterSelector = new NativeListItem<string>(StringTable.GetCachedString17(), pedModels);
+        rightFighterSelector.SelectedIndex = Array.IndexOf(pedModels, rightModel);
         rightFighterSelector.ItemChanged += (sender, args) =>
         {
             rightModel = pedModels[rightFighterSelector.SelectedIndex];
