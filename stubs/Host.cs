@@ -62,7 +62,7 @@ namespace GTA
 
         internal static int NextHandle() => ++lastHandle;
 
-        public static void Draw(string line) => Screen.Add(line);
+        internal static void Draw(string line) => Screen.Add(line);
 
         /// <summary>
         /// One frame: the clock moves on, the world acts, and every script that is not inside its

@@ -17,7 +17,9 @@ namespace GTA
         public event EventHandler Tick;
 
         // The stand-in has no keyboard, so no key is ever reported.
+#pragma warning disable CS0067
         public event System.Windows.Forms.KeyEventHandler KeyDown;
+#pragma warning restore CS0067
 
         /// <summary>
         /// This runs frames for the given time, at least one, while the calling script stays inside
