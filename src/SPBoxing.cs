@@ -1315,16 +1315,16 @@ public class SPBoxing : Script
     }
 
     /// <summary>
-    /// The half-created incoming ped is deleted. The outgoing ped is left in place because it still
-    /// holds the slot.
+    /// The incoming ped already holds the slot once it exists, so it is left in place, shown in
+    /// full, and the outgoing ped that this request was to fade out is deleted.
     /// </summary>
     private void CancelActivePreview()
     {
         if (previewIncomingPed != null && previewIncomingPed.Exists())
         {
-            RemoveGloves(previewIncomingPed);
-            previewIncomingPed.Delete();
+            Function.Call((Hash)ResetEntityAlpha, previewIncomingPed.Handle);
         }
+        DeletePreviewPed(ref previewOutgoingPed);
         if (previewModel != default(Model))
         {
             previewModel.MarkAsNoLongerNeeded();
@@ -1749,8 +1749,12 @@ public class SPBoxing : Script
             {
                 leftHealth = 0;
                 // Setting the ped's health to 0 only once the round pool is empty kills the ped,
-                // and CheckKnockout reads that death as the knockout.
-                left.Health = 0;
+                // and CheckKnockout reads that death as the knockout. The player is not killed:
+                // CheckKnockout reads the empty round pool instead.
+                if (left != player)
+                {
+                    left.Health = 0;
+                }
             }
         }
         if (right != null && right.Exists() && right.IsAlive)
@@ -1865,10 +1869,10 @@ public class SPBoxing : Script
             return;
         }
         // A round ends when the timer runs out. In spectator fights it also ends early once either
-        // fighter falls to 80 or below, so the AI fight does not drag on. The round goes to the
-        // side that lost less health since the round began, and an equal loss gives no one the
+        // fighter falls to 80 or below in it, so the AI fight does not drag on. The round goes to
+        // the side that lost less health since the round began, and an equal loss gives no one the
         // round.
-        if ((spectatorFight && (leftValue <= StandingHealthThreshold || rightValue <= StandingHealthThreshold)) || secondsLeft <= 0)
+        if ((spectatorFight && ((leftValue <= StandingHealthThreshold && leftValue < leftRoundStartHealth) || (rightValue <= StandingHealthThreshold && rightValue < rightRoundStartHealth))) || secondsLeft <= 0)
         {
             // Losses are measured from the health at round start, not from the maximum, so
             // between-round recovery does not count toward the next round's score.
@@ -2517,6 +2521,7 @@ public class SPBoxing : Script
         {
             fightActive = false;
             spectatorFight = false;
+            careerMode = false;
             ShowMessage(StringTable.GetCachedString139(), 3000);
             return;
         }
@@ -2612,6 +2617,12 @@ public class SPBoxing : Script
             rightFighter = null;
             fightActive = false;
             spectatorFight = false;
+            // The stake taken for this fight is handed back.
+            if (betPlaced)
+            {
+                Game.Player.Money += betAmount;
+                betPlaced = false;
+            }
             ShowMessage(StringTable.GetCachedString140(), 3000);
             return;
         }

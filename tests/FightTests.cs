@@ -26,6 +26,18 @@ public class FightTests : ScriptTest
     }
 
     [Fact]
+    public void APlayerWhoseRoundHealthRunsOutIsKnockedOutButNotKilled()
+    {
+        WriteCareer(0, 1, 1, 1, 750);
+        new SPBoxing();
+
+        Run(GotoBuiltInRing, "Context", "FrontendDown 2", "FrontendAccept", "wait 30000");
+
+        Assert.Contains("notification: s146s89s102", Output.ToString());
+        Assert.True(Player.IsAlive);
+    }
+
+    [Fact]
     public void AOneRoundFightWithoutAKnockoutEndsByDecision()
     {
         new SPBoxing();

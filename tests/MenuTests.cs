@@ -22,7 +22,10 @@ public class MenuTests : ScriptTest
         Assert.Equal(new Model("beta"), OtherPeds.Single().Model);
         Assert.False(preview.Exists());
 
-        Run("FrontendCancel", "wait 20");
+        // Scrolling again or closing the menu while the crossfade runs leaves no ped behind.
+        Run("FrontendLeft", "wait 50", "FrontendRight", "wait 300");
+        Assert.Equal(new Model("beta"), OtherPeds.Single().Model);
+        Run("FrontendLeft", "wait 50", "FrontendCancel", "wait 20");
         Assert.Empty(OtherPeds);
         Assert.Contains("menu s6", Host.Screen);
     }
