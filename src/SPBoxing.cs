@@ -122,8 +122,8 @@ public class SPBoxing : Script
     private int savedRoundCount = 3;
     private int savedLeftRoundWins;
     private int savedRightRoundWins;
-    private int savedPlayerHealth = 500;
-    private int savedOpponentHealth = 500;
+    private int savedPlayerHealth = MaxRoundHealth;
+    private int savedOpponentHealth = MaxRoundHealth;
 
     private readonly int[] rankRewards = new int[] { 1000, 5000, 10000, 15000, 20000 };
 
@@ -684,8 +684,8 @@ public class SPBoxing : Script
             savedRoundCount = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString42(), 3);
             savedLeftRoundWins = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString43(), 0);
             savedRightRoundWins = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString44(), 0);
-            savedPlayerHealth = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString45(), 500);
-            savedOpponentHealth = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString46(), 500);
+            savedPlayerHealth = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString45(), MaxRoundHealth);
+            savedOpponentHealth = settings.GetValue(StringTable.GetCachedString35(), StringTable.GetCachedString46(), MaxRoundHealth);
             if (IsBlockedModel(savedOpponentModel))
             {
                 savedOpponentModel = StringTable.GetCachedString0();
@@ -1467,7 +1467,7 @@ public class SPBoxing : Script
     /// </summary>
     private int ScaledHealth(int bonusPercent)
     {
-        return (int)Math.Round((double)(500f * (1f + bonusPercent / 100f)));
+        return (int)Math.Round(MaxRoundHealth * (1f + bonusPercent / 100f));
     }
 
     /// <summary>
