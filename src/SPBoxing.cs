@@ -937,16 +937,13 @@ public class SPBoxing : Script
         Function.Call((Hash)ClearPedTasksImmediately, winner.Handle);
         Function.Call((Hash)ClearPedTasksImmediately, loser.Handle);
         float floorZ = GetRingFloorZ();
-        Vector3 center = ringCenter;
         // The two peds stand 0.9 apart on the X axis, both facing heading 90.
-        Vector3 winnerPosition = new Vector3(center.X - 0.35f, center.Y, floorZ);
-        Vector3 loserPosition = new Vector3(center.X + 0.55f, center.Y, floorZ);
-        float winnerHeading = 90f;
-        float loserHeading = 90f;
+        Vector3 winnerPosition = new Vector3(ringCenter.X - 0.35f, ringCenter.Y, floorZ);
+        Vector3 loserPosition = new Vector3(ringCenter.X + 0.55f, ringCenter.Y, floorZ);
         winner.Position = winnerPosition;
-        winner.Heading = winnerHeading;
+        winner.Heading = 90f;
         loser.Position = loserPosition;
-        loser.Heading = loserHeading;
+        loser.Heading = 90f;
         Function.Call((Hash)SetEntityVelocity, winner.Handle, 0f, 0f, 0f);
         Function.Call((Hash)SetEntityVelocity, loser.Handle, 0f, 0f, 0f);
         Wait(100);
@@ -1741,7 +1738,7 @@ public class SPBoxing : Script
             {
                 // Any hit at all costs at least 1 round health. Without this floor, small hits
                 // would round down to zero and be lost.
-                int damage = Math.Max(1, (int)Math.Round((double)(lost * damageScale)));
+                int damage = Math.Max(1, (int)Math.Round(lost * damageScale));
                 leftHealth = Math.Max(0, leftHealth - damage);
                 left.Health = 200;
             }
@@ -1765,7 +1762,7 @@ public class SPBoxing : Script
             int lost = 200 - health;
             if (lost > 0)
             {
-                int damage = Math.Max(1, (int)Math.Round((double)(lost * damageScale)));
+                int damage = Math.Max(1, (int)Math.Round(lost * damageScale));
                 rightHealth = Math.Max(0, rightHealth - damage);
                 right.Health = 200;
             }
@@ -1782,8 +1779,8 @@ public class SPBoxing : Script
         // and spectator fighters are scaled by their bonus.
         int leftMax = spectatorFight ? ScaledHealth(leftHealthBonus) : MaxRoundHealth;
         int rightMax = spectatorFight ? ScaledHealth(rightHealthBonus) : ScaledHealth(careerMode ? CareerOpponentBonus() : opponentHealthBonus);
-        float leftFill = Math.Max(0f, Math.Min(1f, (float)leftValue / (float)leftMax));
-        float rightFill = Math.Max(0f, Math.Min(1f, (float)rightValue / (float)rightMax));
+        float leftFill = Math.Max(0f, Math.Min(1f, (float)leftValue / leftMax));
+        float rightFill = Math.Max(0f, Math.Min(1f, (float)rightValue / rightMax));
         float barY = 0.085f;
         float barHeight = 0.0245f;
         float barWidth = 0.34f;
@@ -1792,7 +1789,7 @@ public class SPBoxing : Script
         DrawHealthBarLeft(leftX, barY, barWidth, barHeight, leftFill, Color.FromArgb(245, 210, 60, 60), Color.FromArgb(160, 25, 25, 25));
         DrawHealthBarRight(rightX, barY, barWidth, barHeight, rightFill, Color.FromArgb(245, 60, 90, 230), Color.FromArgb(160, 25, 25, 25));
         float labelY = barY - 0.05f;
-        DrawLabel(spectatorFight ? StringTable.GetCachedString22() : StringTable.GetCachedString88(), leftX - 5E-05f, labelY, 0.45f, Color.White, false);
+        DrawLabel(spectatorFight ? StringTable.GetCachedString22() : StringTable.GetCachedString88(), leftX - 0.00005f, labelY, 0.45f, Color.White, false);
         if (!careerMode)
         {
             DrawLabel(string.Format(StringTable.GetCachedString121(), leftRoundWins), leftX + barWidth - 0.065f, labelY, 0.45f, Color.White, false);
@@ -2079,8 +2076,7 @@ public class SPBoxing : Script
         Pacify(ped);
         ped.AlwaysKeepTask = true;
         Vector3 target = new Vector3(corner.X, corner.Y, corner.Z);
-        float speed = 1f;
-        Function.Call((Hash)TaskGoStraightToCoord, ped.Handle, target.X, target.Y, target.Z, speed, -1, corner.W, 0f);
+        Function.Call((Hash)TaskGoStraightToCoord, ped.Handle, target.X, target.Y, target.Z, 1f, -1, corner.W, 0f);
         int timeout = Game.GameTime + 10000;
         while (ped.Exists() && ped.IsAlive && Game.GameTime < timeout)
         {
@@ -2754,8 +2750,7 @@ public class SPBoxing : Script
             ShowKnockoutBanner();
             // The knockout banner runs for 5000 ms but is held for only 4000 here and then cleared
             // before the outro.
-            int knockoutHold = 4000;
-            WaitWithControlsLocked(knockoutHold);
+            WaitWithControlsLocked(4000);
             knockoutBannerActive = false;
             PlayOutro(winner, true);
         }
